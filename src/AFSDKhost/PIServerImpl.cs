@@ -60,8 +60,8 @@ namespace AFSDKhost {
 
         /// <summary>
         /// Each subscriber attaches its own handlers to the shared server object, and they stay
-        /// attached while m_eventSubscribe is pending. Only Dispose completes that task, so one
-        /// Dispose ends every subscription at once.
+        /// attached until the client cancels the call. Only Dispose completes m_eventSubscribe, so
+        /// one Dispose ends every subscription at once.
         /// </summary>
         public override Task EventSubscribe(AFSDKnetcore.PIServerRequest request, IServerStreamWriter<EventResponse> responseStream, ServerCallContext context) {
             return Task.Factory.StartNew(async () => {
@@ -91,11 +91,15 @@ namespace AFSDKhost {
                 }
 
                 server.Changed += OnChangedSafe;
-                // Nothing after this await runs until Dispose cancels the task. Until then the
-                // handlers keep writing to this response stream.
+                context.CancellationToken.Register(() => {
+                    server.ConnectChanged -= OnConnectSafe;
+                    server.Changed -= OnChangedSafe;
+                });
+                // Nothing after this await runs until Dispose cancels the task. Until then, or
+                // until the client cancels, the handlers keep writing to this response stream.
                 await m_eventSubscribe.Task;
             }, 
-            TaskCreationOptions.LongRunning);
+            TaskCreationOptions.LongRunning).Unwrap();
         }
 
         public override Task<ResultResponse> Connect(AFSDKnetcore.ConnectRequest request, ServerCallContext context) {

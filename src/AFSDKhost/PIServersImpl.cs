@@ -37,8 +37,8 @@ namespace AFSDKhost
             }
         }
         /// <summary>
-        /// Each call adds another pair of handlers to the shared collection; they are never
-        /// removed, so events keep going to the stream after the client leaves.
+        /// Each call adds another pair of handlers to the shared collection; they are removed when
+        /// the client cancels the call.
         /// </summary>
         public override Task EventSubscribe(Empty request, IServerStreamWriter<EventResponse> responseStream, ServerCallContext context)
         {
@@ -47,7 +47,7 @@ namespace AFSDKhost
             return Task.Factory.StartNew(async () =>
             {
                 // Subscribe handlers (PIServers)
-                m_piServers.ConnectFailed += (_, e) =>
+                EventHandler<PIConnectFailedEventArgs> onConnectFailed = (_, e) =>
                 {
                     var message = new EventResponse { Name = "ConnectFailed" };
                     message.Args.Add($"ID={e.ID}");
@@ -57,7 +57,7 @@ namespace AFSDKhost
                     // events writing to the stream at the same time.
                     responseStream.WriteAsync(message).Wait();
                 };
-                m_piServers.Changed += (_, e) =>
+                EventHandler<AFChangedEventArgs> onChanged = (_, e) =>
                 {
                     var message = new EventResponse { Name = "Changed" };
                     message.Args.Add($"ID={e.ID}");
@@ -66,6 +66,13 @@ namespace AFSDKhost
                     message.Args.Add($"Identity={e.Identity}");
                     responseStream.WriteAsync(message).Wait();
                 };
+                m_piServers.ConnectFailed += onConnectFailed;
+                m_piServers.Changed += onChanged;
+                context.CancellationToken.Register(() =>
+                {
+                    m_piServers.ConnectFailed -= onConnectFailed;
+                    m_piServers.Changed -= onChanged;
+                });
 
                 // Wait until cancelled
                 await m_eventSubscribe.Task;
