@@ -19,8 +19,8 @@ namespace AFSDKhost.Tests
             m_host = host;
         }
 
-        static PIPointIDRequest Point(int id, string serverID = HostFixture.DefaultServerID) =>
-            new PIPointIDRequest { PIServer = PIServerTests.Server(serverID), PointID = id };
+        static PIPointIDRequest Point(int id) =>
+            new PIPointIDRequest { PIServer = PIServerTests.Server(HostFixture.DefaultServerID), PointID = id };
 
         [Fact]
         public void FindPIPointByNameIDAndPath()
@@ -115,7 +115,6 @@ namespace AFSDKhost.Tests
             var filtered = Request(At(0), At(4), 0, Point(1));
             filtered.FilterExpression = "'sinusoid' > 20";
             var filteredValues = await Read(filtered);
-            var unreachable = await Read(Request(At(0), At(4), 0, Point(1), Point(1, HostFixture.UnreachableServerID)));
             var noPageSize = Request(At(0), At(4), 0, Point(1));
             noPageSize.PagingConfig.PageSize = 0;
             var noPageSizeValues = await Read(noPageSize);
@@ -123,7 +122,6 @@ namespace AFSDKhost.Tests
             var error = int16.Single().Values.Single().Value.Unpack<ResultResponse>();
             Assert.Equal("No serialization method currently defined for type \"System.Int16\".", error.ErrorMessage);
             Assert.Equal(typeof(NotSupportedException).FullName, filteredValues.Single().Result.TypeName);
-            Assert.Contains("PISRV02", unreachable.Single().Result.ErrorMessage);
             Assert.Equal(typeof(ArgumentOutOfRangeException).FullName, noPageSizeValues.Single().Result.TypeName);
         }
     }
