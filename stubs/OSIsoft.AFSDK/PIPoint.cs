@@ -56,7 +56,7 @@ namespace OSIsoft.AF.PI
         public static PIPoint FindPIPoint(PIServer piServer, string pointName)
         {
             piServer.CheckReachable();
-            return Find(piServer, p => string.Equals(p.Name, pointName, StringComparison.OrdinalIgnoreCase), pointName);
+            return FindByName(piServer, pointName);
         }
 
         public static PIPoint FindPIPoint(PIServer piServer, int pointID)
@@ -83,8 +83,11 @@ namespace OSIsoft.AF.PI
                 ?? throw new KeyNotFoundException($"PI server '{parts[0]}' was not found.");
             if (checkReachable)
                 server.CheckReachable();
-            return Find(server, p => string.Equals(p.Name, parts[1], StringComparison.OrdinalIgnoreCase), parts[1]);
+            return FindByName(server, parts[1]);
         }
+
+        static PIPoint FindByName(PIServer server, string pointName) =>
+            Find(server, p => string.Equals(p.Name, pointName, StringComparison.OrdinalIgnoreCase), pointName);
 
         static PIPoint Find(PIServer server, Func<PIPoint, bool> match, object key) =>
             server.Points.FirstOrDefault(match) ?? throw new KeyNotFoundException($"PI point '{key}' was not found on PI server '{server.Name}'.");

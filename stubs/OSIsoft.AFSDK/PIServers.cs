@@ -115,8 +115,7 @@ namespace OSIsoft.AF.PI
         {
             get
             {
-                var userName = CurrentUserName;
-                var identities = Users.FirstOrDefault(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase))?.Identities;
+                var identities = FindUser(CurrentUserName)?.Identities;
                 return identities?.Count > 0 ? string.Join(" | ", identities) : "PIWorld";
             }
         }
@@ -143,11 +142,13 @@ namespace OSIsoft.AF.PI
                 Connect(string.IsNullOrEmpty(credential.Domain) ? credential.UserName : $"{credential.Domain}\\{credential.UserName}", preference);
                 return;
             }
-            var user = Users.FirstOrDefault(u => string.Equals(u.Name, credential.UserName, StringComparison.OrdinalIgnoreCase));
+            var user = FindUser(credential.UserName);
             if (user is null || user.Password != credential.Password)
                 throw Fail(new UnauthorizedAccessException($"PI user '{credential.UserName}' could not log in to PI server '{Name}'."));
             Connect(user.Name, preference);
         }
+
+        PIUser FindUser(string userName) => Users.Find(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase));
 
         void Connect(string userName, AFConnectionPreference preference)
         {
@@ -187,7 +188,7 @@ namespace OSIsoft.AF.PI
             return exception;
         }
 
-        public IList<string> GetPointAttributeNames()
+        public List<string> GetPointAttributeNames()
         {
             CheckReachable();
             return PointAttributes.Keys.ToList();
@@ -195,7 +196,7 @@ namespace OSIsoft.AF.PI
 
         public PIStreamAttributeIdentifier GetStreamAttributeIdentifier(string attributeName)
         {
-            var names = new List<string>(GetPointAttributeNames());
+            var names = GetPointAttributeNames();
             var index = names.FindIndex(n => string.Equals(n, attributeName, StringComparison.OrdinalIgnoreCase));
             if (index < 0)
                 throw new KeyNotFoundException($"PI server '{Name}' has no point attribute '{attributeName}'.");
