@@ -137,7 +137,7 @@ namespace AFSDKhost
                         pagingConfigRequest.BulkPayloadPercentThreshold.GetNullableValue());
 
                     var valuesCollection = piPointList.RecordedValues(
-                       new AFTimeRange(new AFTime(new DateTime(request.StartTime)), new AFTime(new DateTime(request.StopTime))),
+                       new AFTimeRange(new AFTime(new DateTime(request.StartTime, DateTimeKind.Utc)), new AFTime(new DateTime(request.StopTime, DateTimeKind.Utc))),
                        (AFBoundaryType)request.BoundaryType,
                        request.FilterExpression,
                        request.IncludeFilteredValues,

@@ -42,15 +42,15 @@ namespace AFSDKhost.Tests
         static DateTime At(int hour, int minute = 0) => new DateTime(2026, 1, 1, hour, minute, 0, DateTimeKind.Utc);
 
         /// <summary>
-        /// The host reads the request's ticks as local time.
+        /// The ticks are UTC, as the host returns them; test.runsettings runs the host off UTC.
         /// </summary>
         static RecordedValuesRequest Request(DateTime start, DateTime stop, int boundaryType, params PIPointIDRequest[] points)
         {
             var request = new RecordedValuesRequest
             {
                 PIPointList = new PIPointListRequest(),
-                StartTime = start.ToLocalTime().Ticks,
-                StopTime = stop.ToLocalTime().Ticks,
+                StartTime = start.Ticks,
+                StopTime = stop.Ticks,
                 BoundaryType = boundaryType,
                 PagingConfig = new PagingConfigRequest
                 {
