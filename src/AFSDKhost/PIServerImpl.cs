@@ -3,7 +3,6 @@ namespace AFSDKhost {
     using System.Net;
     using System.Threading.Tasks;
     using AFSDKnetcore;
-    using global::AFSDKnetcore;
     using Google.Protobuf.WellKnownTypes;
     using Grpc.Core;
     using OSIsoft.AF;

@@ -1,6 +1,4 @@
 using AFSDKnetcore;
-using Common;
-using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using System;
