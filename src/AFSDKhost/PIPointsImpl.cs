@@ -168,7 +168,7 @@ namespace AFSDKhost
                                 long longValue => Any.Pack(new Int64Value() { Value = longValue }),
                                 int intValue => Any.Pack(new Int32Value() { Value = intValue }),
                                 bool boolValue => Any.Pack(new BoolValue() { Value = boolValue }),
-                                var stringValue when stringValue is string => Any.Pack(new StringValue() { Value = (string)stringValue }),
+                                string stringValue => Any.Pack(new StringValue() { Value = stringValue }),
                                 Guid guidValue => Any.Pack(new GuidValue() { Value = guidValue.ToString() }),
                                 Exception exceptionValue => Any.Pack(Common.Error(exceptionValue)),
                                 _ => Any.Pack(Common.Error(new InvalidCastException($"No serialization method currently defined for type \"{value.ValueType.FullName}\".")))
