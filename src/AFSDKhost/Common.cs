@@ -32,10 +32,10 @@ namespace AFSDKhost
         /// <summary>
         /// Appends to target without clearing it first; an empty source leaves target unchanged.
         /// </summary>
-        public static void CopyFrom<T, TResult>(this RepeatedField<TResult> target, IEnumerable<T> source, Func<T, TResult> predicate)
+        public static void CopyFrom<T, TResult>(this RepeatedField<TResult> target, IEnumerable<T> source, Func<T, TResult> selector)
         {
             foreach (var item in source)
-                target.Add(predicate(item));
+                target.Add(selector(item));
         }
 
         public static string GetNullableValue(this NullableString result)

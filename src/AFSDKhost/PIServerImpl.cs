@@ -68,17 +68,17 @@ namespace AFSDKhost {
 
                 // Wait() blocks the event thread until the write finishes, so each event is sent
                 // before the handler returns.
-                void OnConnectSafe(object sender, EventArgs e) {
+                void OnConnectChanged(object sender, EventArgs e) {
                     responseStream.WriteAsync(new EventResponse {
                         Name = "ConnectChanged"
                     }).Wait();
                 }
 
-                server.ConnectChanged += OnConnectSafe;
+                server.ConnectChanged += OnConnectChanged;
 
                 // Each argument is sent as a "Key=Value" string, for example "Action=Added", and
                 // the receiver splits on the first '='.
-                void OnChangedSafe(object sender, AFChangedEventArgs e) {
+                void OnChanged(object sender, AFChangedEventArgs e) {
                     EventResponse response = new EventResponse {
                         Name = "Changed"
                     };
@@ -89,10 +89,10 @@ namespace AFSDKhost {
                     responseStream.WriteAsync(response).Wait();
                 }
 
-                server.Changed += OnChangedSafe;
+                server.Changed += OnChanged;
                 context.CancellationToken.Register(() => {
-                    server.ConnectChanged -= OnConnectSafe;
-                    server.Changed -= OnChangedSafe;
+                    server.ConnectChanged -= OnConnectChanged;
+                    server.Changed -= OnChanged;
                 });
                 // Nothing after this await runs until Dispose cancels the task. Until then, or
                 // until the client cancels, the handlers keep writing to this response stream.
